@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Discord;
 using Discord.Commands;
+using Discord.Net.Rest;
 using Discord.WebSocket;
 using Microsoft.Extensions.DependencyInjection;
 using AliceScript;
@@ -29,7 +30,8 @@ namespace Alice_in_Discord
 
             _client = new DiscordSocketClient(new DiscordSocketConfig
             {
-                LogLevel = LogSeverity.Info
+                LogLevel = LogSeverity.Info,
+                RestClientProvider = url => DefaultRestClientProvider.Instance(url.Replace("https://discord.com", Environment.GetEnvironmentVariable("DISCORD_LOCAL") ?? "https://discord.com"))
             });
 
             _client.Log += Log;
