@@ -26,10 +26,10 @@ echo '!hello' >&3
 expect bot.log '@user user:plain'
 expect stub.log 'bot: !hello'
 expect bot.log '^!hello'
-send 'const k = "v";\nvar a = k, b;\nvar global g = a;\nprint(b);'
+send 'const k = "v, w";\nvar a = k, b;\nvar global g = a;\nprint(b);'
 expect bot.log ^undefined
 send 'message.Channel.Send(g);'
-expect stub.log 'bot: v'
+expect stub.log "bot: v, w"
 send 'print(1);\nprint(nope);'
 expect bot.log 'エラー0x001: .* 2行 コード:print(nope);'
 send 'print();'
