@@ -39,13 +39,12 @@ public class ParsingScript(string data, ParsingScript parent)
 
   public void Process()
   {
+    int from = 0;
     try
     {
       while (Next() != '\0')
       {
-        OriginalLineNumber = m_Data[..m_From].Split('\n').Length;
-        OriginalLine = m_Data.Split('\n')[OriginalLineNumber - 1].Trim();
-        int from = m_From;
+        from = m_From;
         string name = Token();
         if (Next() == '=')
         {
@@ -62,6 +61,8 @@ public class ParsingScript(string data, ParsingScript parent)
     }
     catch (ScriptException ex) when (ThrowErrorManerger.HandleError)
     {
+      OriginalLineNumber = m_Data[..from].Split('\n').Length;
+      OriginalLine = m_Data.Split('\n')[OriginalLineNumber - 1].Trim();
       ThrowErrorManerger.OnThrowError(new(ex.Message, ex.ErrorCode, this));
     }
   }
