@@ -30,6 +30,8 @@ send 'const k = "v, w";\nvar a = k, b;\nvar global g = a;\nprint(b);'
 expect bot.log ^undefined
 send 'message.Channel.Send(g);'
 expect stub.log "bot: v, w"
+send 'print(message.Channel.Id);'
+expect bot.log '^1234567890123456789$'
 send 'print(1);\nprint(nope);'
 expect bot.log 'エラー0x001: .* 2行 コード:print(nope);'
 send 'print();'

@@ -20,7 +20,7 @@ void Send(WebSocket socket, int op, string t, object d)
     }
 }
 
-object Message(object author, string content, bool tts) => new { id = (++count).ToString(), channel_id = "10", author, content, tts };
+object Message(object author, string content, bool tts) => new { id = (++count).ToString(), channel_id = "1234567890123456789", author, content, tts };
 
 app.MapGet("/api/v10/gateway/bot", (HttpContext context) => new { url = "ws://" + context.Request.Host });
 app.MapPost("/api/v10/channels/{id}/messages", (JsonObject body) =>

@@ -13,7 +13,7 @@ namespace Alice_in_Discord
             Channel = channel;
 
             Properties.Add("Name", new PersonalityProperty(new Variable(channel.Name)));
-            Properties.Add("Id", new PersonalityProperty(new Variable((double)channel.Id)));
+            Properties.Add("Id", new PersonalityProperty(new Variable(channel.Id)));
 
             Functions.Add("Send", new SendFunc(this));
         }
