@@ -3,10 +3,10 @@
 set -eu
 root=$PWD
 dotnet build stubs/discord
-dotnet build 002_Personality
+dotnet build Alice_in_Discord
 cd "$(mktemp -d)"
 printf %s MQ.fake00.local-discord-stand-in-token-not-a-real-secret-000 > Token.txt
-cp "$root/002_Personality/test.txt" .
+cp "$root/Alice_in_Discord/test.txt" .
 mkfifo in
 dotnet "$root/stubs/discord/bin/Debug/net10.0/Discord.dll" < in > stub.log &
 stub=$!
@@ -18,7 +18,7 @@ expect() {
 }
 send() { printf "$1" > test.txt; echo ! >&3; }
 expect stub.log listening
-DISCORD_LOCAL=http://127.0.0.1:5005 dotnet "$root/002_Personality/bin/Debug/net10.0/Personality.dll" > bot.log &
+DISCORD_LOCAL=http://127.0.0.1:5005 dotnet "$root/Alice_in_Discord/bin/Debug/net10.0/Alice_in_Discord.dll" > bot.log &
 bot=$!
 expect bot.log Ready
 echo plain >&3
