@@ -59,11 +59,11 @@ public class ParsingScript(string data, ParsingScript parent)
         m_From += Next() == ';' ? 1 : 0;
       }
     }
-    catch (ScriptException ex) when (ThrowErrorManerger.HandleError)
+    catch (ScriptException ex) when (ThrowErrorManager.HandleError)
     {
       OriginalLineNumber = m_Data[..from].Split('\n').Length;
       OriginalLine = m_Data.Split('\n')[OriginalLineNumber - 1].Trim();
-      ThrowErrorManerger.OnThrowError(new(ex.Message, ex.ErrorCode, this));
+      ThrowErrorManager.OnThrowError(new(ex.Message, ex.ErrorCode, this));
     }
   }
 
@@ -280,14 +280,14 @@ public class ScriptException(string message, ErrorCode code) : Exception(message
   public ErrorCode ErrorCode = code;
 }
 
-public delegate void ThrowErrorEventhandler(object sender, ThrowErrorEventArgs e);
+public delegate void ThrowErrorEventHandler(object sender, ThrowErrorEventArgs e);
 
 public record ThrowErrorEventArgs(string Message, ErrorCode ErrorCode, ParsingScript Script);
 
-public static class ThrowErrorManerger
+public static class ThrowErrorManager
 {
   public static bool HandleError;
-  public static event ThrowErrorEventhandler ThrowError;
+  public static event ThrowErrorEventHandler ThrowError;
 
   internal static void OnThrowError(ThrowErrorEventArgs e) => ThrowError?.Invoke(e.Script, e);
 }

@@ -25,8 +25,8 @@ namespace Alice_in_Discord
         {
             Interpreter.Instance.OnOutput += Print;
 
-            ThrowErrorManerger.HandleError = true;
-            ThrowErrorManerger.ThrowError += new ThrowErrorEventhandler(ThrowErrorManerger_ThrowError);
+            ThrowErrorManager.HandleError = true;
+            ThrowErrorManager.ThrowError += new ThrowErrorEventHandler(ThrowErrorManager_ThrowError);
 
             _client = new DiscordSocketClient(new DiscordSocketConfig
             {
@@ -39,7 +39,7 @@ namespace Alice_in_Discord
             _commands = new CommandService();
             _services = new ServiceCollection().BuildServiceProvider();
 
-            _client.MessageReceived += CommandRecieved;
+            _client.MessageReceived += CommandReceived;
 
             string token = File.ReadAllText("Token.txt");
 
@@ -51,7 +51,7 @@ namespace Alice_in_Discord
             await Task.Delay(-1);
         }
 
-        private async Task CommandRecieved(SocketMessage messageParam)
+        private async Task CommandReceived(SocketMessage messageParam)
         {
             var message = messageParam as SocketUserMessage;
 
@@ -83,7 +83,7 @@ namespace Alice_in_Discord
         }
 
 
-        private static void ThrowErrorManerger_ThrowError(object sender, ThrowErrorEventArgs e)
+        private static void ThrowErrorManager_ThrowError(object sender, ThrowErrorEventArgs e)
         {
             if (e.Message != "")
             {
