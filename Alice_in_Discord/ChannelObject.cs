@@ -26,7 +26,7 @@ namespace Alice_in_Discord
                 Name = "Send";
                 Host = host;
                 MinimumArgCounts = 1;
-                Run += new FunctionBaseEventHandler(SendFunc_Run);
+                Run += SendFunc_Run;
             }
 
             private void SendFunc_Run(object sender, FunctionBaseEventArgs e)

@@ -26,7 +26,7 @@ namespace Alice_in_Discord
             Interpreter.Instance.OnOutput += Print;
 
             ThrowErrorManager.HandleError = true;
-            ThrowErrorManager.ThrowError += new ThrowErrorEventHandler(ThrowErrorManager_ThrowError);
+            ThrowErrorManager.ThrowError += ThrowErrorManager_ThrowError;
 
             _client = new DiscordSocketClient(new DiscordSocketConfig
             {
