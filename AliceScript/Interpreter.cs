@@ -179,7 +179,7 @@ public class FunctionBase : ParserFunction
 
 public class AssignFunction
 {
-  public Variable Assign(ParsingScript script, string varName, bool localIfPossible = false, bool registVar = false, bool isConst = false, ParsingScript baseScript = null, bool isGlobal = false)
+  public Variable Assign(ParsingScript script, string varName, bool localIfPossible = false, bool registerVar = false, bool isConst = false, ParsingScript baseScript = null, bool isGlobal = false)
   {
     varName = varName.Trim();
     baseScript ??= script;
@@ -194,7 +194,7 @@ public class AssignFunction
     }
     else
     {
-      isGlobal |= !registVar && !baseScript.m_Vars.ContainsKey(varName) && Interpreter.Instance.Globals.ContainsKey(varName);
+      isGlobal |= !registerVar && !baseScript.m_Vars.ContainsKey(varName) && Interpreter.Instance.Globals.ContainsKey(varName);
       ParserFunction.AddGlobalOrLocalVariable(varName, new GetVarFunction(value), baseScript, localIfPossible, true, isGlobal);
     }
     return value;
